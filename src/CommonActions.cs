@@ -330,12 +330,12 @@ namespace CustomActions.Common
         [CustomAction]
         public static ActionResult UnInstalledSQL(Session session)
         {
-            // Progress is written to a fixed file outside the session log. If AppendAllText throws
-            // before the try block, the exception escapes this action.
+            // Progress is written to a fixed file outside the session log. A log file that can't
+            // be written is caught and logged like any other failure.
             string logFile = "E:\\log.txt";
-            System.IO.File.AppendAllText(logFile, "Insilde UnInstalledSQL function..........");
             try
             {
+                System.IO.File.AppendAllText(logFile, "Insilde UnInstalledSQL function..........");
                 System.IO.File.AppendAllText(logFile, "Insilde UnInstalledSQL function try block \n");
 
                 ProcessStartInfo startInfo = new ProcessStartInfo();
@@ -392,6 +392,8 @@ namespace CustomActions.Common
         [CustomAction]
         public static ActionResult Debug_Break(Session session)
         {
+            // Breaks into the debugger attached after Debug_Attach.
+            Debugger.Break();
             return ActionResult.Success;
         }
 
@@ -655,11 +657,12 @@ namespace CustomActions.Common
 
             }
 
-            catch (Exception ex)
+            catch (Exception)
 
             {
-                // throw ex resets the stack trace, so the log shows this line as the origin.
-                throw ex;
+                // throw; rethrows the exception whole, so its stack trace still shows where the
+                // failure came from.
+                throw;
 
 
             }

@@ -121,10 +121,8 @@ namespace CustomActions.Common
                                 }
                                 else
                                 {
-                                    // XAttribute escapes text when the document is saved. Escaping
-                                    // here as well makes '&' appear as "&amp;amp;" in the saved
-                                    // file.
-                                    text = Escape(field);
+                                    // XAttribute escapes text when the document is saved.
+                                    text = field;
                                 }
                                 row.Add(new XAttribute(table.Columns[fieldIndex-1].Name, text));
                                 if (fieldIndex == numberOfFields)
@@ -183,7 +181,7 @@ namespace CustomActions.Common
                     session.Log("ExtractDatabase table: " + table.Name + ". SQL: " + table.SqlSelectString);
 
                     html.AppendLine(string.Format("<h2>Table: {0}</h2>", table.Name));
-                    html.AppendLine("<table cellpadding='0' cellspancing='0' border='1'>");
+                    html.AppendLine("<table cellpadding='0' cellspacing='0' border='1'>");
 
                     html.AppendLine("<tr>");
                     foreach (ColumnInfo c in table.Columns)
