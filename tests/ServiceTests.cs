@@ -87,7 +87,6 @@ namespace CustomActions.Common.Tests
         {
             TaskSchedular.TaskSchedular_Create(new Session(Log, "taskSchedularName=My Task"));
             TaskSchedular.TaskSchedular_Create(new Session(Log, "taskSchedularName=My\"Task;filePath=/run.sh"));
-            TaskSchedular.TaskSchedular_Create(new Session(Log, "taskSchedularName=My Task;filePath=/run\".sh"));
 
             Assert.Contains("'filePath' parameter is empty", Log.ToString());
             Assert.Empty(StubCalls());

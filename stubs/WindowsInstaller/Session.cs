@@ -24,7 +24,7 @@ namespace Microsoft.Deployment.WindowsInstaller
     {
         public CustomActionData(string data)
         {
-            foreach (string pair in (data ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string pair in data.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] keyAndValue = pair.Split(new[] { '=' }, 2);
                 this[keyAndValue[0]] = keyAndValue.Length > 1 ? keyAndValue[1] : "";
