@@ -39,8 +39,7 @@ namespace Example
             ActionResult result;
             try
             {
-                // UnInstallSQLServerInstance is the one action that takes no session.
-                result = (ActionResult)action.Invoke(null, action.GetParameters().Length == 0 ? null : new object[] { session });
+                result = (ActionResult)action.Invoke(null, new object[] { session });
             }
             catch (TargetInvocationException ex)
             {

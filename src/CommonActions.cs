@@ -268,13 +268,19 @@ namespace CustomActions.Common
 
                 foreach (var process in processes)
                 {
-                    // If Kill throws, for example on access denied or because the process already
-                    // exited, control jumps to the outer catch and the remaining processes are not
-                    // killed.
-                    process.Kill();
-                    // Waits at most half a second for each process. The process may still be
-                    // exiting when the next one is killed.
-                    process.WaitForExit(500);
+                    // A process that denies access or has already exited is logged, and the
+                    // remaining processes are still killed.
+                    try
+                    {
+                        process.Kill();
+                        // Waits at most half a second for each process. The process may still be
+                        // exiting when the next one is killed.
+                        process.WaitForExit(500);
+                    }
+                    catch (Exception ex)
+                    {
+                        session.Log(ex.ToString());
+                    }
                 }
             }
             catch (Exception ex)
@@ -625,11 +631,11 @@ namespace CustomActions.Common
 
 
         /// <summary>
-        /// This action takes no Session, so nothing is logged. Unlike the others, it rethrows
-        /// failures, which makes the action fail.
+        /// Unlike the others, this action logs nothing and rethrows failures, which makes the
+        /// action fail.
         /// </summary>
         [CustomAction]
-        public static ActionResult UnInstallSQLServerInstance()
+        public static ActionResult UnInstallSQLServerInstance(Session session)
 
         {
 
@@ -648,10 +654,12 @@ namespace CustomActions.Common
                 p.StartInfo.FileName = SQLEXPRESS_SETUP_PATH;
 
                 // The uninstall settings come from the ini file. Standard output and error are
-                // redirected but never read.
+                // redirected and read without being kept, so setup never blocks on a full pipe.
                 p.StartInfo.Arguments = "/ConfigurationFile=\"C:\\Program Files\\Valnebex\\Launcher\\UnInstallConfig.ini\"";
 
                 p.Start();
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
                 // Waits for SQL Server setup to exit, with no time limit and no exit code check.
                 p.WaitForExit();
 

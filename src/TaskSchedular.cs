@@ -48,12 +48,16 @@ namespace CustomActions.Common
                 var startInfo = $"schtasks.exe";
 
 
-                // Runs the file at every user logon with highest privileges. A task that already
-                // exists makes schtasks fail rather than replace it, and the exit code is not
-                // checked.
-                var arguments = $@"/Create /TN ""{taskSchedularName}"" /SC ONLOGON /TR ""{filePath}"" /RL HIGHEST";
+                // Runs the file at every user logon with highest privileges. The path is quoted
+                // within the task's command too, so a path with spaces runs whole. A task that
+                // already exists makes schtasks fail rather than replace it, and the exit code is
+                // not checked.
+                var arguments = $@"/Create /TN ""{taskSchedularName}"" /SC ONLOGON /TR ""\""{filePath}\"""" /RL HIGHEST";
 
-                Process.Start(new ProcessStartInfo(startInfo, arguments) { CreateNoWindow = true, UseShellExecute = false }).WaitForExit();
+                using (var process = Process.Start(new ProcessStartInfo(startInfo, arguments) { CreateNoWindow = true, UseShellExecute = false }))
+                {
+                    process.WaitForExit();
+                }
             }
             catch (Exception ex)
             {
@@ -88,7 +92,10 @@ namespace CustomActions.Common
                 // /f deletes without asking, since no window is shown where anyone could answer.
                 var arguments = $@"/Delete /TN ""{taskSchedularName}"" /f";
 
-                Process.Start(new ProcessStartInfo(startInfo, arguments) { CreateNoWindow = true, UseShellExecute = false }).WaitForExit();
+                using (var process = Process.Start(new ProcessStartInfo(startInfo, arguments) { CreateNoWindow = true, UseShellExecute = false }))
+                {
+                    process.WaitForExit();
+                }
             }
             catch (Exception ex)
             {

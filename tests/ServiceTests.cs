@@ -77,7 +77,7 @@ namespace CustomActions.Common.Tests
 
             Assert.Equal(new[]
             {
-                "schtasks.exe [/Create] [/TN] [My Task] [/SC] [ONLOGON] [/TR] [/opt/my app/run.sh] [/RL] [HIGHEST]",
+                "schtasks.exe [/Create] [/TN] [My Task] [/SC] [ONLOGON] [/TR] [\"/opt/my app/run.sh\"] [/RL] [HIGHEST]",
                 "schtasks.exe [/Delete] [/TN] [My Task] [/f]"
             }, StubCalls());
         }

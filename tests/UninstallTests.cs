@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Deployment.WindowsInstaller;
 using Xunit;
 
@@ -58,15 +59,28 @@ namespace CustomActions.Common.Tests
             File.Copy(Path.Combine(StubsBin, "SETUP.EXE"), SetupFile);
             File.Copy(Path.Combine(StubsBin, "SETUP.EXE"), CommonActions.SQLEXPRESS_SETUP_PATH);
 
-            Assert.Equal(ActionResult.Success, CommonActions.UnInstallSQLServerInstance());
+            Assert.Equal(ActionResult.Success, CommonActions.UnInstallSQLServerInstance(new Session(Log, "")));
 
             Assert.Equal(new[] { $"SETUP.EXE [/ConfigurationFile={Launcher.Replace('/', '\\')}\\UnInstallConfig.ini]" }, StubCalls());
         }
 
         [Fact]
+        public void UnInstallSQLServerInstance_ReturnsWhenSetupWritesMoreThanAPipeHolds()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SetupFile));
+            File.Copy(Path.Combine(StubsBin, "SETUP.EXE"), SetupFile);
+            File.WriteAllText(SetupFile, "#!/bin/sh\nseq 100000\nseq 100000 >&2\n");
+            File.Copy(SetupFile, CommonActions.SQLEXPRESS_SETUP_PATH);
+
+            var uninstall = Task.Run(() => CommonActions.UnInstallSQLServerInstance(new Session(Log, "")));
+
+            Assert.True(uninstall.Wait(30000));
+        }
+
+        [Fact]
         public void UnInstallSQLServerInstance_WithoutSetup_ThrowsFromProcessStart()
         {
-            var ex = Assert.ThrowsAny<Exception>(() => CommonActions.UnInstallSQLServerInstance());
+            var ex = Assert.ThrowsAny<Exception>(() => CommonActions.UnInstallSQLServerInstance(new Session(Log, "")));
 
             Assert.Contains("Process.Start", ex.StackTrace);
         }
