@@ -315,8 +315,8 @@ namespace CustomActions.Common
                 // and that is logged.
                 if (onlyIfEmpty)
                 {
-                    var path2 = new DirectoryInfo(path);
-                    if (path2.EnumerateDirectories().Any() || path2.EnumerateFiles().Any())
+                    var directory = new DirectoryInfo(path);
+                    if (directory.EnumerateDirectories().Any() || directory.EnumerateFiles().Any())
                     {
                         return ActionResult.Success;
                     }
@@ -457,10 +457,10 @@ namespace CustomActions.Common
                         session.Log(string.Format("CopyVmsSetupFile - The setup is running from within the SetupFiles directory."));
                         protectedSetupFileNames.Add(setupFilePath);
 
-                        var vs = FileVersionInfo.GetVersionInfo(setupFilePath);
+                        var setupVersionInfo = FileVersionInfo.GetVersionInfo(setupFilePath);
 
-                        protectedSetupFileNames.Add(Path.Combine(destinationPath, "msi-database-" + vs.ProductVersion + ".xml"));
-                        protectedSetupFileNames.Add(Path.Combine(destinationPath, "msi-database-" + vs.ProductVersion + ".xml.export-done"));
+                        protectedSetupFileNames.Add(Path.Combine(destinationPath, "msi-database-" + setupVersionInfo.ProductVersion + ".xml"));
+                        protectedSetupFileNames.Add(Path.Combine(destinationPath, "msi-database-" + setupVersionInfo.ProductVersion + ".xml.export-done"));
                     }
                 }
 
@@ -600,18 +600,18 @@ namespace CustomActions.Common
                     int update = v.Minor % 100;
                     // The leading space is part of the value, for text that joins it directly
                     // after a name.
-                    string versionText1 = " " + major.ToString();
+                    string versionTextShort = " " + major.ToString();
                     if (minor >= 1)
                     {
-                        versionText1 = string.Format("{0}.{1}", versionText1, minor);
+                        versionTextShort = string.Format("{0}.{1}", versionTextShort, minor);
                     }
-                    string versionText2 = versionText1;
+                    string versionTextLong = versionTextShort;
                     if (update > 0)
                     {
-                        versionText2 = string.Format("{0} Update {1}", versionText2, update);
+                        versionTextLong = string.Format("{0} Update {1}", versionTextLong, update);
                     }
-                    session["VERSION_TEXT_SHORT"] = versionText1;
-                    session["VERSION_TEXT_LONG"] = versionText2;
+                    session["VERSION_TEXT_SHORT"] = versionTextShort;
+                    session["VERSION_TEXT_LONG"] = versionTextLong;
                 }
                 else
                 {
