@@ -434,7 +434,7 @@ namespace CustomActions.Common
                 var protectedSetupFileNames = new HashSet<string>();
                 if (string.IsNullOrEmpty(setupFilePath))
                 {
-                    session.Log(string.Format("CopyVmsSetupFile - could not get the current setup file name."));
+                    session.Log("CopyVmsSetupFile - could not get the current setup file name.");
                 }
                 else
                 {
@@ -454,7 +454,7 @@ namespace CustomActions.Common
                     // the cleanup.
                     if (!string.IsNullOrEmpty(setupDirectory) && setupDirectory.ToLower() == destinationPath.ToLower())
                     {
-                        session.Log(string.Format("CopyVmsSetupFile - The setup is running from within the SetupFiles directory."));
+                        session.Log("CopyVmsSetupFile - The setup is running from within the SetupFiles directory.");
                         protectedSetupFileNames.Add(setupFilePath);
 
                         var setupVersionInfo = FileVersionInfo.GetVersionInfo(setupFilePath);
@@ -528,16 +528,14 @@ namespace CustomActions.Common
                     // An existing file with the same name is kept, so File.Copy never overwrites.
                     if (!File.Exists(setupFileDestination))
                     {
-                        {
-                            File.Copy(setupFilePath, setupFileDestination);
-                        }
+                        File.Copy(setupFilePath, setupFileDestination);
                     }
                 }
                 session.Log(string.Format("CopyVmsSetupFile - copying VMS setup file to '{0}'. Done.", destinationPath));
             }
             catch (Exception ex)
             {
-                session.Log(string.Format("CopyVmsSetupFile - copying VMS setup file. Failed."));
+                session.Log("CopyVmsSetupFile - copying VMS setup file. Failed.");
                 session.Log(ex.ToString());
             }
 

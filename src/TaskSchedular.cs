@@ -45,16 +45,13 @@ namespace CustomActions.Common
 
             try
             {
-                var startInfo = $"schtasks.exe";
-
-
                 // Runs the file at every user logon with highest privileges. The path is quoted
                 // within the task's command too, so a path with spaces runs whole. A task that
                 // already exists makes schtasks fail rather than replace it, and the exit code is
                 // not checked.
                 var arguments = $@"/Create /TN ""{taskSchedularName}"" /SC ONLOGON /TR ""\""{filePath}\"""" /RL HIGHEST";
 
-                using (var process = Process.Start(new ProcessStartInfo(startInfo, arguments) { CreateNoWindow = true, UseShellExecute = false }))
+                using (var process = Process.Start(new ProcessStartInfo("schtasks.exe", arguments) { CreateNoWindow = true, UseShellExecute = false }))
                 {
                     process.WaitForExit();
                 }
@@ -86,13 +83,10 @@ namespace CustomActions.Common
 
             try
             {
-                var startInfo = $"schtasks.exe";
-
-
                 // /f deletes without asking, since no window is shown where anyone could answer.
                 var arguments = $@"/Delete /TN ""{taskSchedularName}"" /f";
 
-                using (var process = Process.Start(new ProcessStartInfo(startInfo, arguments) { CreateNoWindow = true, UseShellExecute = false }))
+                using (var process = Process.Start(new ProcessStartInfo("schtasks.exe", arguments) { CreateNoWindow = true, UseShellExecute = false }))
                 {
                     process.WaitForExit();
                 }
